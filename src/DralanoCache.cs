@@ -116,6 +116,11 @@ namespace AppService.Caching.InMemory
         /// </summary>
         private static FieldInfo _entriesField = _coherentStateField.FieldType.GetField("_entries", BindingFlags.NonPublic | BindingFlags.Instance);
 
+        internal static IEnumerable<KeyValuePair<string, ICacheEntry>> GetEntries(this IAppCache appCache)
+        {
+            return ((IMemoryCache)cacheField.GetValue(appCache.CacheProvider)).GetEntries<string>();
+        }
+
         internal static IEnumerable<KeyValuePair<TKey, ICacheEntry>> GetEntries<TKey>(this IMemoryCache memoryCache)
         {
             var coherentState = _coherentStateField.GetValue(memoryCache);
