@@ -1,6 +1,7 @@
 using System;
 using System.Threading.Tasks;
 using AppService.Caching.InMemory;
+using Microsoft.Extensions.Caching.Memory;
 
 var cache = new DralanoCache();
 
@@ -23,8 +24,9 @@ cache.Clear("user:");
 Show("After Clear(\"user:\"):");
 
 var runs = 0;
-Console.WriteLine($"GetOrAddAsync(\"report\") -> {await cache.GetOrAddAsync("report", entry => Task.FromResult($"report #{++runs}"))}");
-Console.WriteLine($"GetOrAddAsync(\"report\") -> {await cache.GetOrAddAsync("report", entry => Task.FromResult($"report #{++runs}"))} (factory ran {runs} time)");
+Func<ICacheEntry, Task<string>> buildReport = entry => Task.FromResult($"report #{++runs}");
+Console.WriteLine($"GetOrAddAsync(\"report\") -> {await cache.GetOrAddAsync("report", buildReport)}");
+Console.WriteLine($"GetOrAddAsync(\"report\") -> {await cache.GetOrAddAsync("report", buildReport)} (factory ran {runs} time)");
 
 var now = await cache.GetOrAddAsync("now", entry => Task.FromResult(entry.ExpireImmediately(DateTime.Now.ToString("O"))));
 Console.WriteLine($"ExpireImmediately: returned {now}, cached -> {cache.Get<string>("now") ?? "(none)"}");
