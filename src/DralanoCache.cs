@@ -87,22 +87,20 @@ namespace AppService.Caching.InMemory
         {
             // NeverRemove only exempts the entry from memory-pressure compaction; Remove, Clear
             // and expiry still evict it.
-            MemoryCacheEntryOptions policy = new LazyCacheEntryOptions().SetPriority(CacheItemPriority.NeverRemove);
-            return policy;
+            return new LazyCacheEntryOptions().SetPriority(CacheItemPriority.NeverRemove);
         }
 
         public static MemoryCacheEntryOptions GetForeverDisposableCachePolicy()
         {
             // The callback runs on any eviction, including Remove and Clear, so a value still
             // referenced elsewhere ends up disposed.
-            MemoryCacheEntryOptions policy = new LazyCacheEntryOptions().SetPriority(CacheItemPriority.NeverRemove).RegisterPostEvictionCallback(
+            return new LazyCacheEntryOptions().SetPriority(CacheItemPriority.NeverRemove).RegisterPostEvictionCallback(
                 (keyEvicted, value, reason, state) =>
                 {
                     // Values that are not IDisposable are simply dropped.
                     if (value is IDisposable disposable)
                         disposable.Dispose();
                 });
-            return policy;
         }
     }
 
